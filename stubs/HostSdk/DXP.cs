@@ -1,7 +1,6 @@
 // Stand-in for the PCB design host's DXP SDK, written from the callers in src/Class1.cs. It is no
 // host: it only keeps open documents, running servers and registered commands, so that the
 // plug-in's code can run.
-using System;
 using System.Collections.Generic;
 
 namespace DXP

@@ -160,11 +160,16 @@ namespace AdomBridge
                         "ERROR: PCB server interface unavailable\n");
                     return;
                 }
-                // Lookup by path comes first; when it yields null the current board is used, so
-                // the export can target whichever board is focused rather than the one named by
-                // PcbDoc.
-                var board = PCB.IPCB_ServerInterfaceHelper.GetPCBBoardByPath(pcbMod, pcbdoc)
-                    ?? PCB.IPCB_ServerInterfaceHelper.GetCurrentPCBBoard(pcbMod);
+                // Lookup by path comes first; when it yields null the current board is used only
+                // if it is the document just opened, as any other focused board is not the one
+                // named by PcbDoc.
+                var board = PCB.IPCB_ServerInterfaceHelper.GetPCBBoardByPath(pcbMod, pcbdoc);
+                if (board == null && openedDoc != null)
+                {
+                    var current = PCB.IPCB_ServerInterfaceHelper.GetCurrentPCBBoard(pcbMod);
+                    if (current != null && string.Equals(current.FileName, openedDoc.FileName,
+                        StringComparison.OrdinalIgnoreCase)) board = current;
+                }
                 if (board == null)
                 {
                     Write("adombridge_exportstep.txt",

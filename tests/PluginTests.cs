@@ -97,9 +97,9 @@ namespace AdomBridge.Tests
                 + "'freePadHoles=False','copper=4','models=2','componentOptions=0','foldedBoard=True'",
                 File.ReadAllText(step));
 
-            // A PcbDoc that is not open falls back to the current board; Holes=None sets no option.
-            report = Launch("ExportStep", Request("PcbDoc=" + Path.Combine(_dir, "missing.PcbDoc"),
-                "Out=" + step, "Holes=None"), ExportReport);
+            // Holes=None sets no option.
+            report = Launch("ExportStep", Request("PcbDoc=" + board, "Out=" + step, "Holes=None"),
+                ExportReport);
             Assert.Contains("exists=True\n", report);
             Assert.Contains("('board=" + board + "','holes=unset',", File.ReadAllText(step));
         }
@@ -111,6 +111,8 @@ namespace AdomBridge.Tests
                 Launch("ExportStep", null, ExportReport));
             Assert.Equal("ERROR: request file needs PcbDoc= and Out=\n",
                 Launch("ExportStep", Request("PcbDoc=" + NewFile("board.PcbDoc")), ExportReport));
+            // A board left focused is not the one a PcbDoc that cannot be opened names.
+            _client.ShowDocumentDontFocus(_client.Internal_OpenDocument("PCB", NewFile("other.PcbDoc")));
             string missing = Path.Combine(_dir, "missing.PcbDoc");
             Assert.Equal("ERROR: could not resolve board for " + missing + "\n", Launch("ExportStep",
                 Request("PcbDoc=" + missing, "Out=" + Path.Combine(_dir, "board.step")), ExportReport));

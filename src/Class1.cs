@@ -144,7 +144,7 @@ namespace AdomBridge
                     return;
                 }
 
-                // Stabilize: open the document, then drive the board's real
+                // Open the document, then drive the board's real
                 // exporter. If this throws, the catch below preserves the
                 // exception text.
                 var openedDoc = _client.Internal_OpenDocument("PCB", pcbdoc);
